@@ -198,6 +198,7 @@ internal sealed class BugTowerMember : MonoBehaviour
         // above its real surface.
         if (agent != null)
         {
+            agent.nextPosition = transform.position;
             agent.isStopped = false;
             hoverHeight = Mathf.Clamp(
                 transform.position.y - agent.nextPosition.y,

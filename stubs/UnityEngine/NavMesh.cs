@@ -52,10 +52,11 @@ public sealed class NavMeshAgent : Component
         get => movesTransform ? transform.position : simulatedPosition;
         set
         {
-            simulatedPosition = value;
+            // The agent stays on the NavMesh's surface.
+            simulatedPosition = new Vector3(value.x, 0f, value.z);
             if (movesTransform)
             {
-                transform.position = value;
+                transform.position = simulatedPosition;
             }
         }
     }

@@ -92,12 +92,17 @@ public sealed class TowerTests : SceneTest
     public void AnAngryRiderBreaksAwayHoversAndClimbsDownWhenCalm(bool chasing)
     {
         (HoarderBugAI bottom, HoarderBugAI rider) = NestTower();
-        Run(0.5f);
+        bottom.transform.position += new Vector3(3f, 0f, 0f);
+        Run(0.8f);
         float hover = Mathf.Clamp(Height(rider, bottom) + Plugin.AggroNudgeUp, 0.18f, 1.48f);
         rider.inChase = chasing;
         rider.angryAtPlayer = chasing ? null : new GameObject("player").AddComponent<PlayerControllerB>();
         Engine.RunFrame(0.02f);
         Assert.Null(bottom.GetComponent<BugTowerBase>());
+
+        // It breaks away where it was carried to, not where it mounted.
+        Run(0.5f);
+        Assert.InRange(Apart(rider.transform.position, bottom.transform.position), 0f, Settled);
 
         // The game's AI moves the chasing bug's agent.
         rider.GetComponent<NavMeshAgent>().nextPosition = new Vector3(5f, 0f, 5f);
