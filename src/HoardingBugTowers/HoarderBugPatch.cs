@@ -82,7 +82,7 @@ internal static class HoarderBugPatch
 
     internal static void TryCreateStack(
         Component lower,
-        List<Component> nearbyBugsList)
+        List<Component> bugs)
     {
         if (lower.GetComponent<BugTowerMember>() != null)
         {
@@ -95,7 +95,7 @@ internal static class HoarderBugPatch
         // An existing tower is only grown through its shared rider count.
         if (towerBase != null)
         {
-            TryGrowStack(lower, towerBase, nearbyBugsList);
+            TryGrowStack(lower, towerBase, bugs);
             return;
         }
 
@@ -103,7 +103,7 @@ internal static class HoarderBugPatch
             new List<Component>();
 
         int nearbyBugCount = 0;
-        foreach (Component candidateComponent in nearbyBugsList)
+        foreach (Component candidateComponent in bugs)
         {
             if (candidateComponent == lower
                 || candidateComponent.GetComponent<BugTowerMember>()
@@ -166,7 +166,7 @@ internal static class HoarderBugPatch
             return;
         }
 
-        List<Component> riders = new List<Component>
+        List<Component> stack = new List<Component>
         {
             lower,
             candidates[UnityEngine.Random.Range(0, candidates.Count)]
@@ -177,12 +177,12 @@ internal static class HoarderBugPatch
         {
             foreach (Component candidateComponent in candidates)
             {
-                if (candidateComponent != riders[1]
+                if (candidateComponent != stack[1]
                     && Vector3.Distance(
                         candidateComponent.transform.position,
                         lower.transform.position) <= 2.2f)
                 {
-                    riders.Add(candidateComponent);
+                    stack.Add(candidateComponent);
                     break;
                 }
             }
@@ -208,12 +208,12 @@ internal static class HoarderBugPatch
         BugTowerBase active =
             lower.gameObject.AddComponent<BugTowerBase>();
 
-        active.Initialize(riders.Count - 1);
+        active.Initialize(stack.Count - 1);
 
-        for (int level = 1; level < riders.Count; level++)
+        for (int level = 1; level < stack.Count; level++)
         {
             BugTowerMember member =
-                riders[level].gameObject.AddComponent<BugTowerMember>();
+                stack[level].gameObject.AddComponent<BugTowerMember>();
 
             member.Attach(lower, active, level, endTime);
         }
@@ -222,7 +222,7 @@ internal static class HoarderBugPatch
     private static void TryGrowStack(
         Component lower,
         BugTowerBase towerBase,
-        List<Component> nearbyBugsList)
+        List<Component> bugs)
     {
         if (towerBase.Riders >= HoardingBugTowersPlugin.MaxRiders)
         {
@@ -231,7 +231,7 @@ internal static class HoarderBugPatch
 
         List<Component> candidates = new List<Component>();
 
-        foreach (Component candidateComponent in nearbyBugsList)
+        foreach (Component candidateComponent in bugs)
         {
             if (candidateComponent == lower
                 || candidateComponent.GetComponent<BugTowerMember>()
