@@ -123,20 +123,19 @@ internal sealed class BugTowerMember : MonoBehaviour
 
     private bool IsAngry()
     {
-        Component mover = GetComponent("HoarderBugAI");
-        if (mover == null)
+        Component bug = GetComponent("HoarderBugAI");
+        if (bug == null)
         {
             return false;
         }
 
-        inChaseField ??= AccessTools.Field(mover.GetType(), "inChase");
+        inChaseField ??= AccessTools.Field(bug.GetType(), "inChase");
         angryAtPlayerField ??= AccessTools.Field(
-            mover.GetType(),
+            bug.GetType(),
             "angryAtPlayer");
 
-        object inChase = inChaseField?.GetValue(mover);
-        return inChase is bool value && value
-            || angryAtPlayerField?.GetValue(mover) != null;
+        return inChaseField?.GetValue(bug) is bool inChase && inChase
+            || angryAtPlayerField?.GetValue(bug) != null;
     }
 
     private void BeginDismount()

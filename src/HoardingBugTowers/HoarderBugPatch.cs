@@ -303,8 +303,7 @@ internal static class HoarderBugPatch
                 "nestPosition");
         }
 
-        object value = nestPositionField?.GetValue(bug);
-        if (!(value is Vector3 nestPosition))
+        if (!(nestPositionField?.GetValue(bug) is Vector3 nestPosition))
         {
             return false;
         }
