@@ -201,7 +201,7 @@ internal sealed class BugTowerMember : MonoBehaviour
             agent.isStopped = false;
             hoverHeight = Mathf.Clamp(
                 transform.position.y - agent.nextPosition.y,
-                0.18f,
+                HoardingBugTowersPlugin.AggroNudgeUp,
                 1.48f);
         }
         else

@@ -197,7 +197,7 @@ internal static class HoarderBugPatch
             ? HoardingBugTowersPlugin.ScrambleStackSeconds
             : HoardingBugTowersPlugin.MaxStackSeconds;
 
-        maximumLifetime = System.Math.Max(
+        maximumLifetime = Math.Max(
             minimumLifetime,
             maximumLifetime);
 
